@@ -1,0 +1,6 @@
+namespace WPFPasterEditor.Code
+{
+    internal class DatabaseUpdater
+    {
+    }
+}
