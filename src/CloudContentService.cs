@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Supabase;
 
 namespace WPFPasterEditor
 {
@@ -155,18 +154,6 @@ namespace WPFPasterEditor
             if (dt.Kind == DateTimeKind.Local) return dt.ToUniversalTime();
             return DateTime.SpecifyKind(dt, DateTimeKind.Utc);
         }
-    }
-
-    public class DownloadProgress
-    {
-        public string Component { get; set; }
-        public int Percentage { get; set; }
-        public string Status { get; set; }
-        public long BytesDownloaded { get; set; }
-        public long TotalBytes { get; set; }
-        public int ItemsProcessed { get; set; }
-        public int TotalItems { get; set; }
-        public string RemainingText { get; set; }
     }
 
     public class UpdateResult

@@ -4,14 +4,6 @@ using System.Net;
 
 namespace WPFPasterEditor
 {
-    public enum FechaMode
-    {
-        DateRange,
-        UntilStockOut,
-        TodayOnly,
-        CustomText
-    }
-
     /// <summary>
     /// Derives the {{fecha}} replacement text from the structured selections made in the editor.
     /// Invisible → empty string. CustomText is HTML-escaped (then '{'/'}' masked) so a

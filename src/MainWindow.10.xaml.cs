@@ -19,10 +19,8 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using PdfiumViewer;
 using Microsoft.Win32;
 using System.Windows.Markup;
-using Supabase;
 using Path = System.IO.Path;
 using Bitmap = System.Drawing.Bitmap;
 using FontFamily = System.Windows.Media.FontFamily;
@@ -31,10 +29,6 @@ namespace WPFPasterEditor
 {
     public partial class MainWindow : Window
     {
-        private DispatcherTimer _previewRefreshTimer;
-        private bool _previewSnapshotValid = false;
-        private TemplateLayoutMemory _currentTemplateLayoutMemory = null;
-
         private void PrintCount_TextChanged(object sender, TextChangedEventArgs e)
         {
             InvalidatePreviewForCartChange();

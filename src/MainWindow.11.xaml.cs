@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Microsoft.Win32;
 using Path = System.IO.Path;
 using Wv2 = Microsoft.Web.WebView2.Core;
-using PdfiumViewer;
 using SkiaSharp;
 using System.Threading.Tasks;
 

@@ -24,15 +24,10 @@ using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 
 using LiteDB;
-using Supabase;
-using Supabase.Storage;
 using System.Web;
-using static Supabase.Gotrue.Constants;
-using GotrueUser = Supabase.Gotrue.User;
 using static System.Net.Mime.MediaTypeNames;
 using System.Windows.Media.Animation;
 using Button = System.Windows.Controls.Button;
-using PdfiumViewer;
 
 namespace WPFPasterEditor
 {

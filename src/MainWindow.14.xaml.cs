@@ -16,10 +16,6 @@ using LiteDB;
 using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Supabase;
-using Supabase.Realtime.Socket;
-using Supabase.Realtime.PostgresChanges;
-using static Supabase.Realtime.PostgresChanges.PostgresChangesOptions;
 
 #pragma warning disable CS0169
 

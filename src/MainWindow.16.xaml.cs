@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
-using WPFPasterEditor.Models;
-using WPFPasterEditor.Services;
 using WPFPasterEditor.ImagePipeline;
 
 namespace WPFPasterEditor

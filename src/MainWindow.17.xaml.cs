@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using PdfiumViewer;
 using System;
 using WPFPasterEditor.ImagePipeline;
 using System.Globalization;

@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Documents;
 using System.Runtime.CompilerServices;
 using System.Windows.Markup;
-using Supabase;
 using static WPFPasterEditor.MainWindow;
 
 namespace WPFPasterEditor

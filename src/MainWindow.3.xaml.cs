@@ -1,7 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using PdfiumViewer;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,8 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
-using WPFPasterEditor.Resources;
-using WPFPasterEditor.Services;
 
 namespace WPFPasterEditor
 {

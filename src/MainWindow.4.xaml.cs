@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
-using WPFPasterEditor.Plugins.Tsc;
 using WPFPasterEditor.ImagePipeline;
 
 namespace WPFPasterEditor

@@ -26,7 +26,6 @@ using Microsoft.Win32;
 using System.Windows.Xps;
 using System.Text.RegularExpressions;
 using ImageMagick;
-using PdfiumViewer;
 using System.Windows.Xps.Packaging;
 using Microsoft.Web.WebView2.Wpf;
 using System.Runtime.InteropServices.ComTypes;

@@ -23,8 +23,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PdfiumViewer;
-using Supabase;
 using ZXing;
 using ZXing.Common;
 using ZXing.Rendering;

@@ -1,5 +1,3 @@
-global using System.Windows.Media.Animation;
-global using System.Windows.Shapes;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,9 +25,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Supabase.Gotrue;
-using Supabase.Gotrue.Exceptions;
-using Supabase.Storage.Exceptions;
 using WPFPasterEditor.ImagePipeline;
 
 namespace WPFPasterEditor

@@ -1,6 +1,5 @@
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using PdfiumViewer;
 using System;
 using System.Buffers;
 using System.IO;

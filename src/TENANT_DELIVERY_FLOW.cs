@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Supabase;
-using Supabase.Gotrue;
 using LiteDB;
 using System.Windows;
 
