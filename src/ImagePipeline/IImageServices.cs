@@ -20,7 +20,8 @@ namespace WPFPasterEditor.ImagePipeline
         PreviewPreparation = 14,
         AlgorithmUpgrade = 17,
         CacheInvalidation = 15,
-        CacheCleanup = 19
+        CacheCleanup = 19,
+        SaveOriginalImage = 20
     }
 
     /// <summary>
