@@ -12,7 +12,10 @@ namespace WPFPasterEditor
 {
     public class SupabaseClient
     {
-        private const string ProjectUrl = "https://poster-api.example";
+        private const string DefaultProjectUrl = "https://poster-api.example";
+        // WPFPASTER_API_URL 可把后端指向别处（例如本机），未设置时用 DefaultProjectUrl
+        private static string ProjectUrl =>
+            Environment.GetEnvironmentVariable("WPFPASTER_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') : DefaultProjectUrl;
         private const string AnonKey = "YOUR_SUPABASE_ANON_KEY";
         private const string AppId = "poster";
         private readonly HttpClient _http;

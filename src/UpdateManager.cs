@@ -1695,7 +1695,7 @@ namespace WPFPasterEditor
             return $"{cleanBase}/{cleanEntry}";
         }
 
-        private string BuildAppUrl(AppConfig app)
+        private string BuildAppUrl(AppModuleConfig app)
         {
             if (!string.IsNullOrEmpty(app.Url) && app.Url.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {

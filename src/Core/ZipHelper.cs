@@ -8,12 +8,15 @@ namespace WPFPasterEditor.Core
 {
     public static class ZipHelper
     {
+        // GB18030 来自代码页编码提供程序，.NET 默认不注册
+        static ZipHelper() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
         public static void ExtractZip(
  string zipPath,
  string targetDir,
  bool overwrite = true,
- bool stripRootFolder = true,
- Func<ZipArchiveEntry, string, bool> shouldSkipEntry = null
+ bool stripRoot = true,
+ Func<ZipArchiveEntry, string, bool> skipEntry = null
 )
         {
             if (!File.Exists(zipPath))
@@ -36,7 +39,7 @@ namespace WPFPasterEditor.Core
 
                 string rootPrefix = null;
 
-                if (stripRootFolder)
+                if (stripRoot)
                 {
                     ZipArchiveEntry firstEntry =
                         archive.Entries.FirstOrDefault(e => !string.IsNullOrEmpty(e.FullName));
@@ -58,7 +61,7 @@ namespace WPFPasterEditor.Core
                     if (!string.IsNullOrEmpty(rootPrefix) && relativePath.StartsWith(rootPrefix))
                         relativePath = relativePath.Substring(rootPrefix.Length);
 
-                    if (shouldSkipEntry != null && shouldSkipEntry(entry, relativePath))
+                    if (skipEntry != null && skipEntry(entry, relativePath))
                         continue;
 
                     string destinationPath = Path.Combine(targetDir, relativePath);
