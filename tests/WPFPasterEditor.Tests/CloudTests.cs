@@ -23,4 +23,28 @@ public class CloudTests
         Assert.Contains("最多允许 2 台设备", claim.Error);
         Assert.Equal(0, claim.DeviceSessionId);
     }
+
+    [Fact]
+    public async Task PrintClick_StaysPendingWhileRefused_AndIsSentOnTheNextFlush()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestEnv.TempDir());
+        string pendingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WPFPasterEditor", "poster_usage_pending.json");
+        using var server = new LoopbackServer();
+        Environment.SetEnvironmentVariable("WPFPASTER_API_URL", server.Url);
+        CurrentSessionManager.SetSession("u1", "shop@example.com", "AAAA-BBBB-CCCC", "t");
+        const string rpc = "/rest/v1/rpc/record_poster_action_click";
+
+        PosterUsageTracker.TrackPrintClick();
+        for (int i = 0; i < 100 && !server.Requests.Contains(rpc); i++) await Task.Delay(50);
+        Assert.Contains("\"UserId\":\"u1\"", File.ReadAllText(pendingPath));
+
+        server.Serve(rpc, "");
+        for (int i = 0; i < 100 && File.ReadAllText(pendingPath) != "[]"; i++)
+        {
+            PosterUsageTracker.FlushPendingInBackground();
+            await Task.Delay(50);
+        }
+        Assert.Equal("[]", File.ReadAllText(pendingPath));
+        CurrentSessionManager.Clear();
+    }
 }
