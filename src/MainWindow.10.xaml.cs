@@ -138,7 +138,7 @@ namespace WPFPasterEditor
                 await UpdatePreviewProgressAsync("正在刷新模板列表...", 5);
                 await RefreshTemplatesAsync();
                 await UpdatePreviewProgressAsync("正在检查商品数据...", 7);
-                ShowPosterValidationPrompt("实时预览", GetItemsForPosterValidation(), blocking: false, forceShow: true, hydrateImages: false);
+                ShowPosterValidationPrompt("实时预览", GetItemsForPosterValidation(), askToContinue: false, suppressDuplicate: false, checkBlur: false);
                 SchedulePreviewUpdate(30, true);
             }
             else if (MainTabControl.SelectedItem == PrintTabItem)
@@ -532,8 +532,8 @@ namespace WPFPasterEditor
                 sizeName = "A4";
             }
 
-            double widthMm = isLandscape ? dims.HeightMm : dims.WidthMm;
-            double heightMm = isLandscape ? dims.WidthMm : dims.HeightMm;
+            double widthMm = isLandscape ? dims.h : dims.w;
+            double heightMm = isLandscape ? dims.w : dims.h;
             return (sizeName, isLandscape, widthMm, heightMm);
         }
         private string GenerateBatchPrintHtml(string templateHtml, List<CartItem> itemsToPrint, bool isLandscape)

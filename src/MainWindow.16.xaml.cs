@@ -222,7 +222,7 @@ namespace WPFPasterEditor
         /// Turns a template asset reference into a file URL. Null or whitespace input, and
         /// references that already carry a scheme or start with "#", come back exactly as given.
         /// </summary>
-        internal static string ResolveTemplateAssetUrl(string raw)
+        internal static string ResolveLocalAssetUrl(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return raw;
 

@@ -13,6 +13,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Documents;
 using System.Runtime.CompilerServices;
 using System.Windows.Markup;
+using WelraVo.Core;
 using static WPFPasterEditor.MainWindow;
 
 namespace WPFPasterEditor

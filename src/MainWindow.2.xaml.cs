@@ -488,7 +488,7 @@ namespace WPFPasterEditor
                 {
                     if (IsCurrentDatabaseLoad(loadGeneration))
                     {
-                        Dispatcher.Invoke(() => SetOfflineMode("逸辰数据库加载失败：" + ex.Message));
+                        Dispatcher.Invoke(() => new PrinoroLoadError { ex = ex, sourceState = CreateDatabaseSourceState(fallbackReason) }.Report());
                     }
                 }
                 return;
@@ -506,7 +506,7 @@ namespace WPFPasterEditor
                             // The server point-of-sale source never falls back to the offline
                             // database on its own. It stays in offline mode, and SetOfflineMode
                             // enables the retry button for this source type.
-                            Dispatcher.Invoke(() => SetOfflineMode("Caja Express 数据库连接失败"));
+                            Dispatcher.Invoke(() => new CajaConnectionFailure { result = queryConnectionResult, productsResult = new CajaProductsResult { sourceState = CreateDatabaseSourceState(fallbackReason) } }.Report());
                             return;
                         }
                     }
@@ -531,7 +531,7 @@ namespace WPFPasterEditor
                 {
                     if (IsCurrentDatabaseLoad(loadGeneration))
                     {
-                        Dispatcher.Invoke(() => SetOfflineMode("Caja Express 数据库加载失败：" + ex.Message));
+                        Dispatcher.Invoke(() => new CajaLoadError { ex = ex, sourceState = CreateDatabaseSourceState(fallbackReason) }.Report());
                     }
                 }
                 return;
@@ -570,7 +570,7 @@ namespace WPFPasterEditor
                 {
                     products = await System.Threading.Tasks.Task.Run(() =>
                     {
-                        var p = liteService.GetAll();
+                        var p = liteService.GetAllProducts();
                         if (p != null && p.Count > 0) return p;
                         return null;
                     });
@@ -626,7 +626,7 @@ namespace WPFPasterEditor
                 // LiteDB 没数据，必须从局域网加载
                 if (string.IsNullOrEmpty(connStr))
                 {
-                    Dispatcher.Invoke(() => SetOfflineMode("无商品数据"));
+                    Dispatcher.Invoke(() => new DatabaseLoadState { window = this }.ReportNoDataSource());
                     return;
                 }
 
@@ -674,8 +674,9 @@ namespace WPFPasterEditor
                 System.Threading.Tasks.Task.Run(() =>
                 {
                     // The LAN rows are already bound to the UI, so a failure to store them in the
-                    // cache only costs the fast start next time.
-                    try { liteService.ReplaceFromLan(lanProducts); } catch { }
+                    // cache only costs the fast start next time. SyncToLiteDb also records which
+                    // server filled the cache, which the next start checks before trusting it.
+                    new LanProductsResult { lanProducts = lanProducts, sourceState = CreateDatabaseSourceState(null, liteService, cleanServer) }.SyncToLiteDb();
                 });
             }
             catch (Exception)

@@ -24,6 +24,7 @@ using Newtonsoft.Json.Linq;
 using System.Security.AccessControl;
 using AppSecurity = System.Security.AccessControl;
 using LiteDB;
+using WelraVo.Core;
 
 namespace WPFPasterEditor
 {

@@ -138,7 +138,7 @@ namespace WPFPasterEditor
                         return;
                     }
 
-                    ProductImageResult manualResult = await ImagePipeline.ProductImageServices.Pipeline.ProcessManualAsync(request, originalImageBytes);
+                    ProductImageResult manualResult = await ImagePipeline.ProductImageServices.Pipeline.ProcessManualAsync(request, originalImageBytes, System.Threading.CancellationToken.None);
                     // When the quality check fails, the preview is still refreshed, because the
                     // processing results were already cleared above.
                     if (!manualResult.IsUsable)
@@ -286,7 +286,7 @@ namespace WPFPasterEditor
             // served again.
             ApplyLocalImageRefreshAfterEdit(normalized);
             string connectionString = GetActiveConnectionString();
-            await PreparePosterImageTempFilesAsync(affected, connectionString);
+            await PreparePosterImageTempFilesAsync(affected, connectionString, null, System.Threading.CancellationToken.None);
             // A patch in place is tried first so the page keeps its state. A snapshot is taken
             // only when that succeeds; otherwise the whole preview is regenerated.
             if (await TryPatchPosterImageSourcesAsync(affected))
@@ -827,7 +827,7 @@ namespace WPFPasterEditor
             _previewSnapshotValid = false;
             if (MainTabControl?.SelectedItem == PreviewTabItem)
             {
-                SchedulePreviewUpdate(delayMilliseconds: 10);
+                SchedulePreviewUpdate(delayMs: 10);
             }
         }
 

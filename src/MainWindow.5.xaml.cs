@@ -477,7 +477,7 @@ private List<CartItem> GetItemsForPosterValidation()
             await SyncPreviewStyleEditsToCurrentTemplateAsync();
             await SyncTemplateElementStyleEditsFromPreviewAsync();
             var incrementalResult = await TryApplyIncrementalPreviewUpdateAsync();
-            if (incrementalResult != IncrementalPreviewResult.NotApplied)
+            if (incrementalResult != IncrementalPreviewUpdateResult.NotApplicable)
             {
                 // The incremental path already updated the page. It counts as the latest only if
                 // no edit came in meanwhile.

@@ -663,14 +663,17 @@ namespace WPFPasterEditor
 
         /// <summary>
         /// Repeated calls restart the timer, so a burst of edits causes one preview rebuild after
-        /// the last call plus the delay.
+        /// the last call plus the delay. forceFullRender drops the cached HTML and snapshot so the
+        /// rebuild renders the whole page instead of patching it.
         /// </summary>
-        private void SchedulePreviewUpdate(int delayMs = 220, bool allowFromEditPanel = false)
+        private void SchedulePreviewUpdate(int delayMs = 220, bool allowFromEditPanel = false, bool forceFullRender = false)
         {
             if (_isApplicationClosing)
             {
                 return;
             }
+
+            if (forceFullRender) InvalidatePreviewRenderCache();
 
             if (!allowFromEditPanel && MainTabControl?.SelectedItem != PreviewTabItem)
             {

@@ -37,7 +37,6 @@ using ImageMagick;
 using System.Windows;
 using System.Windows.Controls;
 using LiteDB;
-using ByteSize = ImageMagick.ByteSize;
 using WPFPasterEditor.ImagePipeline;
 namespace WPFPasterEditor
 {
@@ -572,8 +571,8 @@ namespace WPFPasterEditor
             BatchPrintDocument document = await CreateBatchPrintDocumentBuilder().BuildAsync(
                 _currentCleanTemplate,
                 selectedItems,
-                showRuleTags: true,
-                forPreview: true,
+                useAtLeastOneCopyForPreview: true,
+                includeEmptyPage: true,
                 async expandedItems =>
                 {
                     await PreparePosterImageTempFilesAsync(expandedItems, connStr, async progressState =>

@@ -356,7 +356,7 @@ namespace WPFPasterEditor
                 // whatever the dialog result.
                 if (dialog.CacheChanged == true)
                 {
-                    InvalidatePreviewRenderCache(clearGlobalImageCache: true, rebuildCart: true);
+                    InvalidatePreviewRenderCache(clearImageCache: true, invalidateSnapshot: true);
                     SchedulePreviewUpdate(60, forceFullRender: true);
                 }
             }
@@ -388,7 +388,7 @@ namespace WPFPasterEditor
                 {
                     Filter = "海报文件|*.tpl",
                     DefaultExt = ".tpl",
-                    FileName = SanitizeFileName(GetCurrentPosterDisplayName()) + ".tpl",
+                    FileName = TemplateAssetLifecycle.SanitizeFileName(GetCurrentPosterDisplayName()) + ".tpl",
                     Title = "保存海报"
                 };
 

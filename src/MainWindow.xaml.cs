@@ -293,7 +293,7 @@ namespace WPFPasterEditor
                 if (_previewRefreshRequested && MainTabControl?.SelectedItem == PreviewTabItem)
                 {
                     _previewRefreshRequested = false;
-                    SchedulePreviewUpdate(30, forceFullRefresh: true);
+                    SchedulePreviewUpdate(30, forceFullRender: true);
                 }
 
                 LoadShopInfo();
