@@ -52,7 +52,7 @@ namespace WPFPasterEditor
             try
             {
                 string searchUrl = $"https://www.google.com/search?tbm=isch&q={Uri.EscapeDataString(_barcode)}";
-                System.Diagnostics.Process.Start(searchUrl);
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(searchUrl) { UseShellExecute = true });
             }
             catch (Exception)
             {

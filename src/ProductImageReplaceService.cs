@@ -37,7 +37,7 @@ namespace WPFPasterEditor
                 await ProductImageCloudSync.TryUploadAsync(
                     barcode,
                     webpBytes,
-                    ProductImageChangeReason.UserReplacedImage,
+                    ProductImageChangeReason.SaveOriginalImage,
                     CancellationToken.None).ConfigureAwait(false);
             }
             catch (Exception)

@@ -28,7 +28,8 @@ namespace WPFPasterEditor
             get
             {
                 if (!string.IsNullOrWhiteSpace(DatabasePathOverride)) return DatabasePathOverride;
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IncePosterData.db");
+                // The local image library that DbHelper reads (GetImageFromLocalLiteDb, CheckLocalImageExists).
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SolteTiaData.db");
             }
         }
 

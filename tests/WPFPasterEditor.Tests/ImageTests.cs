@@ -1,0 +1,87 @@
+using ImageMagick;
+using ImageMagick.Drawing;
+using WPFPasterEditor.ImagePipeline;
+using Xunit;
+
+namespace WPFPasterEditor.Tests;
+
+public class ImageTests
+{
+    /// <summary>A red ellipse on a white background, as a product photo.</summary>
+    private static byte[] ProductPhotoPng()
+    {
+        using var image = new MagickImage(MagickColors.White, 400, 400);
+        new Drawables().FillColor(MagickColors.Red).Ellipse(200, 200, 100, 80, 0, 360).Draw(image);
+        return image.ToByteArray(MagickFormat.Png);
+    }
+
+    [Fact]
+    public async Task ProductPhoto_IsCutOutToTransparent_Cached_CountedAndCleanedUp()
+    {
+        string root = TestEnv.TempDir();
+        var cache = new ProductImageCacheManager(root, ProductImageCacheManager.DefaultMaxCacheBytes, new ProductImageMemoryCache());
+        var pipeline = new ProductImagePipeline(cache, new ProductImageProcessor(), 1, false);
+        var request = new ProductImageRequest { Barcode = "7501000111", Origin = ProductImageOrigin.LocalLiteDb };
+        byte[] png = ProductPhotoPng();
+
+        var result = (await pipeline.PrepareAsync(new[] { request }, _ => png, null, CancellationToken.None)).Single();
+        Assert.Equal(ProductImageState.Processed, result.State);
+        Assert.False(result.CacheHit);
+        using (var cutout = new MagickImage(result.CacheFilePath))
+        {
+            Assert.Equal(MagickFormat.WebP, cutout.Format);
+            using var pixels = cutout.GetPixels();
+            Assert.Equal(0, pixels.GetPixel(0, 0).ToColor().A);
+            var centre = pixels.GetPixel((int)cutout.Width / 2, (int)cutout.Height / 2).ToColor();
+            Assert.Equal(255, centre.A);
+            Assert.True(centre.R > 200 && centre.G < 60);
+        }
+
+        var again = (await pipeline.PrepareAsync(new[] { request }, _ => throw new InvalidOperationException("not read on a hit"), null, CancellationToken.None)).Single();
+        Assert.True(again.CacheHit);
+        Assert.Equal(result.CacheFilePath, again.CacheFilePath);
+
+        var stats = pipeline.GetCacheStatistics();
+        Assert.True(stats.FileCount >= 1);
+        Assert.True(stats.TotalBytes >= new FileInfo(result.CacheFilePath).Length);
+
+        var tight = new ProductImageCacheManager(root, 1, new ProductImageMemoryCache());
+        var cleanup = tight.EnforceLimit();
+        Assert.Equal(stats.FileCount, cleanup.RemovedFiles);
+        Assert.False(File.Exists(result.CacheFilePath));
+        Assert.Equal(0, tight.GetStatistics(1).FileCount);
+    }
+
+    [Fact]
+    public async Task ReplacedImage_IsStoredAsWebp_UploadIsAllowed_BadBytesAreRefused()
+    {
+        TestEnv.SetSecrets();
+        ProductImageRepository.DatabasePathOverride = Path.Combine(TestEnv.TempDir(), "images.db");
+        ProductImageCloudSync.ResetCounters();
+        ProductImageRepository.ResetWriteCounter();
+        try
+        {
+            await ProductImageReplaceService.ReplaceFromBytesAsync(" 7501000222 ", ProductPhotoPng());
+
+            byte[] stored = ProductImageRepository.ReadImageBytes("7501000222");
+            Assert.NotNull(stored);
+            using (var image = new MagickImage(stored))
+            {
+                Assert.Equal(MagickFormat.WebP, image.Format);
+                Assert.Equal(400u, image.Width);
+            }
+            Assert.Equal(1, ProductImageRepository.LocalWriteCount);
+            Assert.Equal(1, ProductImageCloudSync.AttemptCount);
+            Assert.Equal(0, ProductImageCloudSync.BlockedCount);
+
+            await Assert.ThrowsAsync<ImageProcessException>(() =>
+                ProductImageReplaceService.ReplaceFromBytesAsync("7501000333", new byte[] { 1, 2, 3, 4, 5 }));
+            Assert.Null(ProductImageRepository.ReadImageBytes("7501000333"));
+        }
+        finally
+        {
+            ProductImageRepository.DatabasePathOverride = null;
+            ProductImageRepository.ResetWriteCounter();
+        }
+    }
+}
