@@ -24,9 +24,8 @@ namespace WPFPasterEditor
         private enum DuplicateChoice
         {
             Cancel,
-            AddQuantity,
-            Replace,
-            AddNew
+            Skip,
+            AddAgain
         }
 
         /// <summary>

@@ -495,7 +495,7 @@ namespace WPFPasterEditor
             return candidate;
         }
 
-        private static string SanitizeFileName(string value)
+        internal static string SanitizeFileName(string value)
         {
             // Keeps only the last path segment and replaces invalid characters with '_'. A blank
             // name becomes "Template.html".
