@@ -242,6 +242,10 @@ namespace WPFPasterEditor
 
         private static IReadOnlyList<IPAddress> GetBroadcastAddresses()
         {
+            // WPFPASTER_CAJA_DISCOVERY_ADDRESS (e.g. 127.0.0.1) sends the request to that address
+            // alone, so tests and local runs never broadcast on the LAN.
+            if (IPAddress.TryParse(Environment.GetEnvironmentVariable("WPFPASTER_CAJA_DISCOVERY_ADDRESS"), out var only))
+                return new[] { only };
             var result = new Dictionary<string, IPAddress>(StringComparer.OrdinalIgnoreCase)
             {
                 [IPAddress.Broadcast.ToString()] = IPAddress.Broadcast,

@@ -30,11 +30,7 @@ namespace WPFPasterEditor
         /// GetByBarcode.
         /// </summary>
         public Product GetProductWithImageByBarcode(string barcode) { return GetByBarcode(barcode); }
-        /// <summary>
-        /// MinValue update times are ignored, and an empty catalogue or one with no dated product
-        /// reports MinValue.
-        /// </summary>
-        public async Task<ProductCatalogSnapshot> GetSnapshotAsync() { var products = await GetAllProductsAsync(); return new ProductCatalogSnapshot { Count = products.Count, MaxUpdateTime = products.Any(p => p.GUpdateTime != DateTime.MinValue) ? products.Max(p => p.GUpdateTime) : DateTime.MinValue }; }
+        public async Task<ProductCatalogSnapshot> GetSnapshotAsync() { return ProductCatalogSnapshot.From(await GetAllProductsAsync()); }
         /// <summary>
         /// There is no remote connection to test, so this always reports success.
         /// </summary>

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace WPFPasterEditor
 {
@@ -9,6 +11,17 @@ namespace WPFPasterEditor
         /// Latest update time in the catalogue; with Count it lets callers detect changes.
         /// </summary>
         public DateTime MaxUpdateTime { get; set; }
+
+        /// <summary>
+        /// MinValue update times are ignored, and an empty catalogue or one with no dated product
+        /// reports MinValue.
+        /// </summary>
+        public static ProductCatalogSnapshot From(IReadOnlyList<Product> products)
+            => new ProductCatalogSnapshot
+            {
+                Count = products.Count,
+                MaxUpdateTime = products.Any(p => p.GUpdateTime != DateTime.MinValue) ? products.Max(p => p.GUpdateTime) : DateTime.MinValue
+            };
     }
 
     public sealed class ProductCatalogConnectionResult

@@ -725,6 +725,8 @@ namespace WPFPasterEditor
                         var barcode = p.Barcode.Trim();
                         if (existingByBarcode.TryGetValue(barcode, out var existing))
                         {
+                            // Product has no id, so Upsert always inserts: the old row goes first.
+                            col.DeleteMany(x => x.Barcode == existing.Barcode);
                             p.ImageData = existing.ImageData;
                             p.ImageMimeType = existing.ImageMimeType;
                             p.HasLocalImage = existing.HasLocalImage;
