@@ -6,19 +6,30 @@ using WPFPasterEditor.ImagePipeline;
 namespace WPFPasterEditor
 {
     /// <summary>
-    /// 把用户替换的商品图片上传到云端，结果通过 UploadCompleted 报告。
-    /// 云端上传要经 SupabaseClient，而 SupabaseClient 还没有商品图片上传的调用：上传因此报告失败并抛出，
-    /// ProductImageCloudSync 不把它记为已上传（见 README）。
+    /// 把用户替换的商品图片经 SupabaseClient 上传到云端，结果通过 UploadCompleted 报告；
+    /// 失败时抛出，ProductImageCloudSync 就不把它记为已上传。
     /// </summary>
     public sealed class SupabaseProductImageUploader : IProductImageCloudUploader
     {
+        private readonly SupabaseClient _client = new SupabaseClient();
+
         public event EventHandler<UploadCompletedEventArgs> UploadCompleted;
 
-        public Task UploadAsync(string barcode, byte[] imageBytes, CancellationToken cancellationToken)
+        public async Task UploadAsync(string barcode, byte[] imageBytes, CancellationToken cancellationToken)
         {
-            const string message = "云端没有商品图片上传接口";
-            UploadCompleted?.Invoke(this, new UploadCompletedEventArgs(barcode, false, message));
-            return Task.FromException(new NotSupportedException(message));
+            string error = null;
+            try
+            {
+                if (!await _client.UploadProductImageAsync(barcode, imageBytes, CurrentSessionManager.AccessToken, cancellationToken).ConfigureAwait(false))
+                    error = "云端拒绝了图片上传";
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                error = "图片上传失败：" + ex.Message;
+            }
+            UploadCompleted?.Invoke(this, new UploadCompletedEventArgs(barcode, error == null, error));
+            if (error != null)
+                throw new InvalidOperationException(error);
         }
     }
 

@@ -879,6 +879,24 @@ namespace WPFPasterEditor
             }
         }
 
+        /// <summary>
+        /// 上传用户替换的商品图片（WebP）到云端存储 product-images/{条码}.webp，已存在则覆盖
+        /// </summary>
+        public async Task<bool> UploadProductImageAsync(string barcode, byte[] imageBytes, string? accessToken, System.Threading.CancellationToken cancellationToken)
+        {
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+            client.DefaultRequestHeaders.Add("apikey", AnonKey);
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrWhiteSpace(accessToken) ? AnonKey : accessToken);
+            client.DefaultRequestHeaders.Add("x-upsert", "true");
+
+            var content = new ByteArrayContent(imageBytes);
+            content.Headers.ContentType = new MediaTypeHeaderValue("image/webp");
+            var requestUrl = $"{ProjectUrl}/storage/v1/object/product-images/{Uri.EscapeDataString(barcode.Trim())}.webp";
+            var response = await client.PostAsync(requestUrl, content, cancellationToken);
+            DebugLog($"[ImageUpload] {barcode} HTTP {(int)response.StatusCode}");
+            return response.IsSuccessStatusCode;
+        }
+
         private void SetAuth(string token)
         {
             // This replaces the header on the shared client for all later requests. Methods that

@@ -59,6 +59,9 @@ public class ImageTests
         ProductImageRepository.DatabasePathOverride = Path.Combine(TestEnv.TempDir(), "images.db");
         ProductImageCloudSync.ResetCounters();
         ProductImageRepository.ResetWriteCounter();
+        using var backend = new LoopbackServer();
+        backend.Serve("/storage/v1/object/product-images/7501000222.webp", "{}");
+        Environment.SetEnvironmentVariable("WPFPASTER_API_URL", backend.Url);
         try
         {
             await ProductImageReplaceService.ReplaceFromBytesAsync(" 7501000222 ", ProductPhotoPng());
@@ -73,6 +76,7 @@ public class ImageTests
             Assert.Equal(1, ProductImageRepository.LocalWriteCount);
             Assert.Equal(1, ProductImageCloudSync.AttemptCount);
             Assert.Equal(0, ProductImageCloudSync.BlockedCount);
+            Assert.Equal(1, ProductImageCloudSync.UploadCount);
 
             await Assert.ThrowsAsync<ImageProcessException>(() =>
                 ProductImageReplaceService.ReplaceFromBytesAsync("7501000333", new byte[] { 1, 2, 3, 4, 5 }));
@@ -80,6 +84,7 @@ public class ImageTests
         }
         finally
         {
+            Environment.SetEnvironmentVariable("WPFPASTER_API_URL", null);
             ProductImageRepository.DatabasePathOverride = null;
             ProductImageRepository.ResetWriteCounter();
         }
