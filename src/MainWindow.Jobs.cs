@@ -237,7 +237,7 @@ namespace WPFPasterEditor
             {
                 Filter = "PNG图片|*.png",
                 DefaultExt = ".png",
-                FileName = SanitizeFileName(GetCurrentPosterDisplayName()) + ".png",
+                FileName = TemplateAssetLifecycle.SanitizeFileName(GetCurrentPosterDisplayName()) + ".png",
                 Title = "导出图片"
             };
             if (dlg.ShowDialog() != true)
