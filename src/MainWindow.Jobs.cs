@@ -94,7 +94,7 @@ namespace WPFPasterEditor
             state.dialog = new Window
             {
                 Title = "商品已在打印列表中",
-                Owner = this,
+                Owner = (Window)_activeProductSelectorWindow ?? this,
                 SizeToContent = SizeToContent.WidthAndHeight,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.NoResize,
@@ -227,9 +227,10 @@ namespace WPFPasterEditor
 
         private async void ExportShareImageButton_Click(object sender, RoutedEventArgs e)
         {
-            if (webView?.CoreWebView2 == null)
+            // The picture is what the preview tab shows, so that tab must be open.
+            if (webView?.CoreWebView2 == null || MainTabControl?.SelectedItem != PreviewTabItem)
             {
-                MessageBox.Show("预览尚未就绪，请稍后再试。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("请先在预览页打开海报，再导出图片。", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
