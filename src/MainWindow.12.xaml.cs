@@ -103,10 +103,10 @@ namespace WPFPasterEditor
             if ((ShowQuantitativeCheckBox?.IsChecked ?? false))
             {
                 // 常规标签：优先使用已有的量词文本，否则按规格和销售价计算
-                string quantitativeText = data.quantitative?.ToString()
+                string quantitativeText = data.precoTabloide?.ToString()
                     ?? CalculateQuantitative(data.SpecificationDisplay?.ToString() ?? "", salePrice.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 // 回馈标签：优先使用已有的量词文本，否则按规格和会员价计算
-                string ctQuantitativeText = data.CTquantitative?.ToString()
+                string ctQuantitativeText = data.precoTabloideHui?.ToString()
                     ?? CalculateQuantitative(data.SpecificationDisplay?.ToString() ?? "", huiPrice.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
                 // When the switch is off, these placeholders are left in the output as they are.
@@ -144,7 +144,7 @@ namespace WPFPasterEditor
             result = result.Replace("{{HuiPriceTotal}}", FormatPrice(huiPriceTotal));
 
             // 4. 图片
-            result = result.Replace("{{imageUrl}}", data.imageUrl?.ToString() ?? "");
+            result = result.Replace("{{imageUrl}}", data.imgBase64?.ToString() ?? "");
             // Image scale defaults to 1 and the offsets below default to 0. An empty value
             // therefore never breaks the style expressions.
             result = result.Replace("{{imgScale}}", data.imgScale?.ToString() ?? "1");
@@ -189,11 +189,11 @@ namespace WPFPasterEditor
             catch { }
 
             // 元素引用标志
-            result = result.Replace("{{HasLanImage}}", (data.HasLanImage as bool? ?? false) ? "✓" : "✗");
-            result = result.Replace("{{HasLocalImage}}", (data.HasLocalImage as bool? ?? false) ? "✓" : "✗");
+            result = result.Replace("{{HasLanImage}}", (data.hasLanImage as bool? ?? false) ? "✓" : "✗");
+            result = result.Replace("{{HasLocalImage}}", (data.hasLocalImage as bool? ?? false) ? "✓" : "✗");
 
             // 图片源标志
-            result = result.Replace("{{ImageSource}}", data.ImageSource?.ToString() ?? "");
+            result = result.Replace("{{ImageSource}}", data.sourceLabel?.ToString() ?? "");
 
             // This runs after the fixed placeholders. It fills whatever presentation placeholders
             // are still left, using the same price formatter.

@@ -619,9 +619,9 @@ namespace WPFPasterEditor
                 return "";
             }
 
-            // data must expose SpecificationDisplay. Dynamic binding fails at run time when that
+            // data must expose specificationDisplay. Dynamic binding fails at run time when that
             // member is absent.
-            return ((dynamic)data).SpecificationDisplay?.ToString() ?? "";
+            return ((dynamic)data).specificationDisplay?.ToString() ?? "";
         }
 
         private string GetFechaText(object data)

@@ -40,11 +40,11 @@ namespace WPFPasterEditor
                     string countValue = "";
                     string discountValue = "";
 
-                    try { countValue = GetDynamicProp(data, $"MDSALECOUNT{i}") ?? ""; } catch { }
+                    try { countValue = GetDynamicProp(data, $"mdSaleCount{i}") ?? ""; } catch { }
                     // The placeholder is MDSALEMONEYn, but its value comes from the
-                    // FormattedMDSALEMONEYn property. The template gets the display string, such
+                    // formattedMdSaleMoneyn property. The template gets the display string, such
                     // as "$5.00", rather than the raw number.
-                    try { discountValue = GetDynamicProp(data, $"FormattedMDSALEMONEY{i}") ?? ""; } catch { }
+                    try { discountValue = GetDynamicProp(data, $"formattedMdSaleMoney{i}") ?? ""; } catch { }
 
                     // 如果数值为0，则替换为空字符串
                     if (countValue == "0") countValue = "";
@@ -59,7 +59,7 @@ namespace WPFPasterEditor
 
                 // 添加折扣文本替换支持
                 html = html.Replace("{{hasQuantityPromotion}}", GetDynamicProp(data, "hasQuantityPromotion") ?? "false");
-                html = html.Replace("{{QuantityPromotionHtml}}", GetDynamicProp(data, "QuantityPromotionHtml") ?? "");
+                html = html.Replace("{{QuantityPromotionHtml}}", GetDynamicProp(data, "quantityPromotionHtml") ?? "");
             }
             catch (Exception ex)
             {
@@ -81,7 +81,7 @@ namespace WPFPasterEditor
 
         private static Product GetPresentationProduct(object data)
         {
-            return data?.GetType()?.GetProperty("PresentationProduct")?.GetValue(data, null) as Product;
+            return data?.GetType()?.GetProperty("productData")?.GetValue(data, null) as Product;
         }
 
         /// <summary>
