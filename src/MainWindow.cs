@@ -297,6 +297,8 @@ namespace WPFPasterEditor
                         await LoadPropertiesFromHtmlAsync();
                     }
                     catch { }
+                    // LoadHtmlButton_Click left preview updates suppressed for the read-back.
+                    _suppressPreviewUpdate = false;
                 }
             }
         }
