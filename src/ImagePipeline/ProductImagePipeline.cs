@@ -138,14 +138,12 @@ namespace WPFPasterEditor.ImagePipeline
                     () => Interlocked.Decrement(ref inProgress)),
                 (done, total) =>
                 {
-                    // Progress combines cache and manual hits into one CacheHits figure, but a
-                    // manual hit also increments CacheHits, so each manual hit is counted twice
-                    // here.
+                    // A manual hit also increments CacheHits, so CacheHits alone covers both.
                     var state = new ImageBatchProgress
                     {
                         Total = total,
                         Completed = done,
-                        CacheHits = Volatile.Read(ref counters.CacheHits) + Volatile.Read(ref counters.ManualHits),
+                        CacheHits = Volatile.Read(ref counters.CacheHits),
                         Processed = Volatile.Read(ref counters.Processed),
                         Failed = Volatile.Read(ref counters.Failed),
                         UseOriginal = Volatile.Read(ref counters.UseOriginal),
@@ -173,7 +171,7 @@ namespace WPFPasterEditor.ImagePipeline
             {
                 Total = requests.Count,
                 Completed = requests.Count,
-                CacheHits = counters.CacheHits + counters.ManualHits,
+                CacheHits = counters.CacheHits,
                 Processed = counters.Processed,
                 Failed = counters.Failed,
                 UseOriginal = counters.UseOriginal,

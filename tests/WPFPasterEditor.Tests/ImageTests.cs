@@ -7,6 +7,12 @@ namespace WPFPasterEditor.Tests;
 
 public class ImageTests
 {
+    private sealed class LastProgress : IProgress<ImageBatchProgress>
+    {
+        public ImageBatchProgress Last;
+        public void Report(ImageBatchProgress value) => Last = value;
+    }
+
     /// <summary>A red ellipse on a white background, as a product photo.</summary>
     private static byte[] ProductPhotoPng()
     {
@@ -40,6 +46,13 @@ public class ImageTests
         var again = (await pipeline.PrepareAsync(new[] { request }, _ => throw new InvalidOperationException("not read on a hit"), null, CancellationToken.None)).Single();
         Assert.True(again.CacheHit);
         Assert.Equal(result.CacheFilePath, again.CacheFilePath);
+
+        // A manual replacement wins over the cutout and counts once among the cache hits.
+        cache.WriteManualFile(ProductImageCacheManager.BuildCacheKey(request.Barcode, request.Origin, false), File.ReadAllBytes(result.CacheFilePath));
+        var progress = new LastProgress();
+        var manual = (await pipeline.PrepareAsync(new[] { request }, _ => png, progress, CancellationToken.None)).Single();
+        Assert.Equal(ProductImageState.Manual, manual.State);
+        Assert.Equal(1, progress.Last.CacheHits);
 
         var stats = pipeline.GetCacheStatistics();
         Assert.True(stats.FileCount >= 1);
