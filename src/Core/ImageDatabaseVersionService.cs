@@ -37,7 +37,7 @@ namespace WPFPasterEditor.Core
         /// <summary>服务器版本（可能为 null）。</summary>
         public string RemoteVersion { get; set; }
 
-        /// <summary>当前指向的数据库文件名（如 ZenbeLio.db）。</summary>
+        /// <summary>当前指向的数据库文件名（如 SolteTiaData.db）。</summary>
         public string DatabaseFileName { get; set; }
 
         /// <summary>数据库文件的完整本地路径，若不存在则为 null。</summary>
@@ -66,7 +66,7 @@ namespace WPFPasterEditor.Core
     }
 
     /// <summary>
-    /// 图片数据库（ZenbeLio.db）版本管理单例服务。
+    /// 图片数据库（SolteTiaData.db）版本管理单例服务。
     ///
     /// 职责：
     ///   - 读取本地 <c>local_version.json</c> 中的 <c>database</c> 字段
@@ -76,7 +76,7 @@ namespace WPFPasterEditor.Core
     /// </summary>
     public static class ImageDatabaseVersionService
     {
-        private const string DefaultDatabaseFileName = "ZenbeLio.db";
+        private const string DefaultDatabaseFileName = "SolteTiaData.db";
         private const string LocalVersionFileName = "local_version.json";
 
         private static readonly object Sync = new object();

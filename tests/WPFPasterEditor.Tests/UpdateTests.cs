@@ -50,6 +50,8 @@ public class UpdateTests
             Assert.False(refused.TemplatesUpdated || refused.DatabaseUpdated);
         }
         Assert.Empty(server.Requests);
+        // Before update.json names the database, the status line looks at the updater's default file.
+        Assert.True(WPFPasterEditor.Core.ImageDatabaseVersionService.Refresh().DatabaseFileExists);
         Assert.False(Directory.Exists(Path.Combine(baseDir, "Templates")));
 
         var signedIn = new SessionInfo { UserId = "u1", HardwareId = "AAAA-BBBB-CCCC", LoginToken = "t", ExpireAt = DateTime.UtcNow.AddDays(30) };
