@@ -50,7 +50,9 @@ namespace WPFPasterEditor
             "fecha", "imageUrl", "imgScale", "imgX", "imgY",
             "HasLanImage", "HasLocalImage", "ImageSource", "image",
             "PromoTier1Count", "PromoTier2Count", "hasQuantityPromotion", "QuantityPromotionHtml",
-            "cashPanelTitle", "cardPanelTitle"
+            "cashPanelTitle", "cardPanelTitle",
+            "MDSALECOUNT1_", "MDSALECOUNT2_", "MDSALECOUNT3_", "MDSALECOUNT4_", "MDSALECOUNT5_", "MDSALECOUNT6_",
+            "MDSALEMONEY1_", "MDSALEMONEY2_", "MDSALEMONEY3_", "MDSALEMONEY4_", "MDSALEMONEY5_", "MDSALEMONEY6_"
         }.Concat(PresentationFieldNames).ToArray();
 
         /// <summary>

@@ -94,5 +94,6 @@ public class TemplateTests
         Assert.Equal(1, caja.DataDependentFieldCount);
         Assert.Equal("当前商品无活动促销，促销字段将为空", caja.PromotionHint);
         Assert.True(TemplateCategoryResolver.IsCompatible("PrecioNormal_A.html", html, ProductSourceType.CajaExpress));
+        Assert.Equal("<b>3</b>", TemplateFieldCatalog.ReplaceIndexedProductValues("<b>{{MDSALECOUNT1_2}}</b>", 2, new Dictionary<string, string> { ["MDSALECOUNT1_"] = "3" }));
     }
 }
