@@ -473,7 +473,7 @@ private void UpdateUserInfoDisplay()
     UserEmailText.Text = _currentSession.Email ?? "";
 
     if (_currentSession.ExpireAt.HasValue)
-        UserExpireText.Text = $"会员到期: {_currentSession.ExpireAt:yyyy-MM-dd HH:mm}";
+        UserExpireText.Text = $"会员到期: {_currentSession.ExpireAt.Value.ToLocalTime():yyyy-MM-dd HH:mm}";
     else
         UserExpireText.Text = "到期时间未知";
 
