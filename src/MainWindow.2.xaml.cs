@@ -461,7 +461,7 @@ namespace WPFPasterEditor
             // case. A cache taken from another server is never shown as this server's data.
             bool canUseLiteCache = provider.SupportsLanCatalogCache &&
                 string.Equals(CleanServerName(config.CachedLanServer), cleanServer, StringComparison.OrdinalIgnoreCase);
-            Dispatcher.Invoke(() => SetDatabaseModeLabels(isPrinoro, cleanServer));
+            Dispatcher.Invoke(() => SetDatabaseModeLabels(isPrinoro, cleanServer, fallbackReason));
 
             // The offline database has no LAN test or cache step. Any failure here goes straight
             // to offline mode instead of switching again, which avoids a loop of fallbacks.

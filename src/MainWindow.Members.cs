@@ -70,9 +70,9 @@ namespace WPFPasterEditor
             };
         }
 
-        private void SetDatabaseModeLabels(bool isPrinoro, string server)
+        private void SetDatabaseModeLabels(bool isPrinoro, string server, string fallbackReason)
         {
-            DatabaseSourceState sourceState = CreateDatabaseSourceState(null, cleanServer: server);
+            DatabaseSourceState sourceState = CreateDatabaseSourceState(fallbackReason, cleanServer: server);
             sourceState.isPrinoro = isPrinoro;
             sourceState.ShowLoadingStatus();
         }
