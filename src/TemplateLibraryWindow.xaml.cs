@@ -766,6 +766,90 @@ namespace WPFPasterEditor
             Close();
         }
 
+        private void ImportTemplateButton_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog
+            {
+                Filter = "模板文件|*.tpl;*.html",
+                Title = "导入模板"
+            };
+            if (dlg.ShowDialog() != true)
+            {
+                return;
+            }
+            RunTemplateAction("导入模板失败", () => TemplateAssetLifecycle.ImportTemplate(dlg.FileName, _templateDir, AppDomain.CurrentDomain.BaseDirectory).ImportedTemplatePath);
+        }
+
+        private void ExportTemplateButton_Click(object sender, RoutedEventArgs e)
+        {
+            TemplatePreviewItem selected = TemplateListBox.SelectedItem as TemplatePreviewItem;
+            if (selected == null)
+            {
+                return;
+            }
+            var dlg = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "模板文件|*.tpl",
+                DefaultExt = ".tpl",
+                FileName = TemplateAssetLifecycle.SanitizeFileName(selected.DisplayName) + ".tpl",
+                Title = "导出模板"
+            };
+            if (dlg.ShowDialog() != true)
+            {
+                return;
+            }
+            RunTemplateAction("导出模板失败", () =>
+            {
+                TemplateAssetLifecycle.ExportTemplate(Path.Combine(_templateDir, selected.FileName), dlg.FileName,
+                    TemplateAssetLifecycle.ReadLayoutMemoryJson(AppDomain.CurrentDomain.BaseDirectory, selected.FileName), null);
+                return selected.FileName;
+            });
+        }
+
+        private void CopyTemplateButton_Click(object sender, RoutedEventArgs e)
+        {
+            TemplatePreviewItem selected = TemplateListBox.SelectedItem as TemplatePreviewItem;
+            if (selected == null)
+            {
+                return;
+            }
+            RunTemplateAction("复制模板失败", () => TemplateAssetLifecycle.CopyToUserTemplate(_templateDir, selected.FileName, AppDomain.CurrentDomain.BaseDirectory));
+        }
+
+        private void DeleteTemplateButton_Click(object sender, RoutedEventArgs e)
+        {
+            TemplatePreviewItem selected = TemplateListBox.SelectedItem as TemplatePreviewItem;
+            if (selected == null ||
+                MessageBox.Show($"确定删除模板 {selected.DisplayName}？", "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+            RunTemplateAction("删除模板失败", () =>
+            {
+                TemplateAssetLifecycle.DeleteUserTemplate(_templateDir, selected.FileName, AppDomain.CurrentDomain.BaseDirectory);
+                return null;
+            });
+        }
+
+        /// <summary>
+        /// Runs one library action; its error (a refused delete included) is shown as a message,
+        /// otherwise the list is read again with the returned template selected.
+        /// </summary>
+        private async void RunTemplateAction(string failureText, Func<string> action)
+        {
+            string selectedTemplate;
+            try
+            {
+                selectedTemplate = action();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"{failureText}：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            await LoadTemplatesAsync(selectedTemplate);
+        }
+
         private void FavoriteButton_Click(object sender, RoutedEventArgs e)
         {
             FrameworkElement button = sender as FrameworkElement;
