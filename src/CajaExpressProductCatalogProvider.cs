@@ -20,11 +20,17 @@ namespace WPFPasterEditor
         public CajaExpressProductCatalogProvider(SourceProfile profile, HttpClient httpClient)
         {
             Profile = profile ?? throw new ArgumentNullException(nameof(profile));
-            // A blank or malformed endpoint throws here (ArgumentException, UriFormatException).
-            _client = new CajaExpressPresentationClient(
-                CajaExpressPresentationClient.NormalizeBaseUri(profile.Endpoint),
-                httpClient ?? SharedHttpClient);
+            // A blank endpoint (no host found, dialog cancelled) leaves no client: the connection
+            // test and loads report it. A malformed one throws here (UriFormatException).
+            _client = string.IsNullOrWhiteSpace(profile.Endpoint)
+                ? null
+                : new CajaExpressPresentationClient(
+                    CajaExpressPresentationClient.NormalizeBaseUri(profile.Endpoint),
+                    httpClient ?? SharedHttpClient);
         }
+
+        private CajaExpressPresentationClient Client
+            => _client ?? throw new CajaPresentationException("Caja Express 地址为空。");
 
         public SourceProfile Profile { get; }
         // The POS is the live source; its products are not kept in the LAN LiteDB cache.
@@ -35,7 +41,7 @@ namespace WPFPasterEditor
 
         public async Task<IReadOnlyList<Product>> GetAllProductsAsync()
         {
-            var products = await _client.GetProductsAsync(CancellationToken.None).ConfigureAwait(false)
+            var products = await Client.GetProductsAsync(CancellationToken.None).ConfigureAwait(false)
                            ?? new List<Product>();
             foreach (var p in products)
             {
@@ -68,7 +74,7 @@ namespace WPFPasterEditor
             {
                 try
                 {
-                    var info = await _client.GetServerInfoAsync(timeout.Token).ConfigureAwait(false);
+                    var info = await Client.GetServerInfoAsync(timeout.Token).ConfigureAwait(false);
                     if (info == null || info.ApiVersion != CajaExpressPresentationClient.SupportedApiVersion)
                         return Failed("UNSUPPORTED_API_VERSION: 服务器 API 版本 " + info?.ApiVersion + "，本程序支持 " + CajaExpressPresentationClient.SupportedApiVersion);
                     if (!string.IsNullOrWhiteSpace(Profile.ExpectedServerInstanceId)

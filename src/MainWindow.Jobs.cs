@@ -81,11 +81,51 @@ namespace WPFPasterEditor
             // Cards hold copies, so price and name edits on a card don't reach the catalogue.
             foreach (var product in toAdd)
             {
-                _cart.Add(new CartItem { Product = CloneProduct(product), IsSelected = true, PrintCount = 1 });
+                var item = new CartItem { Product = CloneProduct(product), IsSelected = true, PrintCount = 1 };
+                item.ApplyDefaultImageSource();
+                _cart.Add(item);
             }
 
             UpdateSerialNumbers();
             UpdateBatchStatus();
+        }
+
+        private void RemoveCartItemButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is Button btn) || !(btn.DataContext is CartItem item))
+                return;
+
+            if (!CartItemCollection.RemoveByInstanceId(_cart, item.CardInstanceId))
+                return;
+
+            UpdateSerialNumbers();
+            UpdateBatchStatus();
+            InvalidatePreviewForCartChange();
+            if (MainTabControl?.SelectedItem == PreviewTabItem)
+            {
+                SchedulePreviewUpdate();
+            }
+        }
+
+        /// <summary>
+        /// Saves a new photo for the card's product; ImageRefreshState then updates the cards, the
+        /// catalogue cache and the preview.
+        /// </summary>
+        private void ReplaceCartImageButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is Button btn) || !(btn.DataContext is CartItem item))
+                return;
+
+            string barcode = item.Product?.Barcode?.Trim();
+            if (string.IsNullOrEmpty(barcode))
+                return;
+
+            var addWin = new AddImageWindow(barcode, item.Product.Name, item.Product.SpecDisplay, item.Product.Unit)
+            {
+                Owner = this
+            };
+            addWin.OnImageProcessed += new ImageRefreshState { window = this, cartItem = item }.RefreshLocalImage;
+            addWin.ShowDialog();
         }
 
         private DuplicateChoice AskDuplicateChoice(List<Product> duplicates)

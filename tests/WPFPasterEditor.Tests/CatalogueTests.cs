@@ -95,6 +95,11 @@ public class CatalogueTests
         Assert.False(wrongPort.Success);
         Assert.False(string.IsNullOrWhiteSpace(wrongPort.Error));
 
+        // No host found and the dialog cancelled: the profile has no address.
+        var blank = Factory.Create(Profile(ProductSourceType.CajaExpress, ""));
+        Assert.Contains("地址为空", (await blank.TestConnectionAsync(5)).Error);
+        Assert.Contains("地址为空", (await Assert.ThrowsAsync<CajaPresentationException>(() => blank.GetAllProductsAsync())).Message);
+
         var otherServer = Profile(ProductSourceType.CajaExpress, "127.0.0.1:" + stub.ApiPort);
         otherServer.ExpectedServerInstanceId = "another-server";
         Assert.False((await Factory.Create(otherServer).TestConnectionAsync(5)).Success);
