@@ -13,8 +13,12 @@ public class CoreTests
         string cipher = CryptoHelper.EncryptText("<html>{{productName}} 价格</html>");
         Assert.Equal("<html>{{productName}} 价格</html>", CryptoHelper.DecryptText(cipher));
 
+        // A wrong key mostly fails on the padding; about one time in 256 the padding happens to
+        // pass and the text comes back garbled, never as the template.
         TestEnv.SetSecrets();
-        Assert.ThrowsAny<CryptographicException>(() => CryptoHelper.DecryptText(cipher));
+        string wrongKeyText = null;
+        try { wrongKeyText = CryptoHelper.DecryptText(cipher); } catch (CryptographicException) { }
+        Assert.NotEqual("<html>{{productName}} 价格</html>", wrongKeyText);
     }
 
     [Fact]
