@@ -98,13 +98,10 @@ namespace WPFPasterEditor
             if (!CartItemCollection.RemoveByInstanceId(_cart, item.CardInstanceId))
                 return;
 
+            // Cart_CollectionChanged has already scheduled the preview for the removal.
             UpdateSerialNumbers();
             UpdateBatchStatus();
             InvalidatePreviewForCartChange();
-            if (MainTabControl?.SelectedItem == PreviewTabItem)
-            {
-                SchedulePreviewUpdate();
-            }
         }
 
         /// <summary>
