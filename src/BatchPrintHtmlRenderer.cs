@@ -123,7 +123,7 @@ namespace WPFPasterEditor
             sb.AppendLine("  }");
             sb.AppendLine("  .print-page {");
             sb.AppendLine("      page-break-after: always; break-after: page;");
-            sb.AppendLine($"      width: {w}mm; height: {h}mm;");
+            sb.AppendLine(FormattableString.Invariant($"      width: {w}mm; height: {h}mm;"));
             sb.AppendLine("      box-sizing: border-box;");
             sb.AppendLine("  }");
             sb.AppendLine("</style>");
