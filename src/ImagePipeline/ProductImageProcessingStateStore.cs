@@ -31,6 +31,10 @@ namespace WPFPasterEditor.ImagePipeline
         private System.Threading.Timer _flushTimer;
         private bool _dirty;
         private bool _disposed;
+        /// <summary>
+        /// Serializes file writes so snapshots reach disk in the order they were taken.
+        /// </summary>
+        private readonly object _writeSync = new object();
 
         public ProductImageProcessingStateStore(string path)
         {
@@ -374,48 +378,51 @@ namespace WPFPasterEditor.ImagePipeline
 
         private void FlushNow()
         {
-            Dictionary<string, StateEntry> snapshot = null;
-            lock (_sync)
+            lock (_writeSync)
             {
-                if (!_dirty)
-                {
-                    return;
-                }
-
-                // The snapshot copies the dictionary but shares the entry objects, so a change
-                // made during serialization can be written early. _dirty is set again by that
-                // change anyway.
-                snapshot = new Dictionary<string, StateEntry>(_entries, System.StringComparer.OrdinalIgnoreCase);
-                _dirty = false;
-            }
-
-            try
-            {
-                string directory = Path.GetDirectoryName(_path);
-                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-
-                // The data is written to a temp file and then swapped in, so a crash during the
-                // write cannot truncate the real file. The gap between Delete and Move still
-                // leaves a moment with no file.
-                string tempPath = _path + ".tmp";
-                File.WriteAllText(tempPath, System.Text.Json.JsonSerializer.Serialize(snapshot, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
-                if (File.Exists(_path))
-                {
-                    File.Delete(_path);
-                }
-
-                File.Move(tempPath, _path);
-            }
-            catch (System.Exception)
-            {
-                // A failed write restores the dirty flag, so the next scheduled or explicit flush
-                // tries again.
+                Dictionary<string, StateEntry> snapshot = null;
                 lock (_sync)
                 {
-                    _dirty = true;
+                    if (!_dirty)
+                    {
+                        return;
+                    }
+
+                    // The snapshot copies the dictionary but shares the entry objects, so a change
+                    // made during serialization can be written early. _dirty is set again by that
+                    // change anyway.
+                    snapshot = new Dictionary<string, StateEntry>(_entries, System.StringComparer.OrdinalIgnoreCase);
+                    _dirty = false;
+                }
+
+                try
+                {
+                    string directory = Path.GetDirectoryName(_path);
+                    if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
+                    {
+                        Directory.CreateDirectory(directory);
+                    }
+
+                    // The data is written to a temp file and then swapped in, so a crash during the
+                    // write cannot truncate the real file. The gap between Delete and Move still
+                    // leaves a moment with no file.
+                    string tempPath = _path + ".tmp";
+                    File.WriteAllText(tempPath, System.Text.Json.JsonSerializer.Serialize(snapshot, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                    if (File.Exists(_path))
+                    {
+                        File.Delete(_path);
+                    }
+
+                    File.Move(tempPath, _path);
+                }
+                catch (System.Exception)
+                {
+                    // A failed write restores the dirty flag, so the next scheduled or explicit flush
+                    // tries again.
+                    lock (_sync)
+                    {
+                        _dirty = true;
+                    }
                 }
             }
         }
