@@ -56,6 +56,10 @@ namespace WPFPasterEditor.ImagePipeline
                 }
 
                 ResizeIfNeeded(original);
+                if (original.ColorSpace == ColorSpace.Gray)
+                {
+                    original.ColorSpace = ColorSpace.sRGB;
+                }
                 // Forcing an alpha channel gives every later pixel buffer four channels, so the
                 // alpha index is valid in the transparency check and in the cutout.
                 original.Alpha(AlphaOption.Set);

@@ -43,6 +43,13 @@ public class ImageTests
             Assert.True(centre.R > 200 && centre.G < 60);
         }
 
+        // A grayscale photo (one gray channel) is cut out as well.
+        using var gray = new MagickImage(png);
+        gray.Grayscale();
+        var grayRequest = new ProductImageRequest { Barcode = "7501000222", Origin = ProductImageOrigin.LocalLiteDb };
+        var grayResult = (await pipeline.PrepareAsync(new[] { grayRequest }, _ => gray.ToByteArray(MagickFormat.Png), null, CancellationToken.None)).Single();
+        Assert.Equal(ProductImageState.Processed, grayResult.State);
+
         var again = (await pipeline.PrepareAsync(new[] { request }, _ => throw new InvalidOperationException("not read on a hit"), null, CancellationToken.None)).Single();
         Assert.True(again.CacheHit);
         Assert.Equal(result.CacheFilePath, again.CacheFilePath);
