@@ -187,7 +187,8 @@ namespace WPFPasterEditor
                     // happens to contain {{phone}} stays untouched.
                     if (!IsLikelySpecificGlobalElement(attrs, transformKey))
                     {
-                        return match.Value;
+                        int openLength = match.Groups["content"].Index - match.Index;
+                        return match.Value.Substring(0, openLength) + MarkGlobalPosterElement(match.Value.Substring(openLength), transformKey);
                     }
 
                     // Unlike the per-product markers, the global markers overwrite an existing
@@ -237,7 +238,8 @@ namespace WPFPasterEditor
 
                     if (!IsLikelySpecificGlobalElement(attrs, transformKey))
                     {
-                        return match.Value;
+                        int openLength = match.Groups["content"].Index - match.Index;
+                        return match.Value.Substring(0, openLength) + MarkNamedGlobalPosterElement(match.Value.Substring(openLength), transformKey);
                     }
 
                     attrs = EnsurePosterElementAttributes(attrs, transformKey);
@@ -300,8 +302,8 @@ namespace WPFPasterEditor
             // The name must be a whole token in class or id, bounded by the start, end,
             // whitespace, '-' or '_'. For example, class="store-phone" matches phone but
             // class="telephone" does not.
-            string pattern = @"\b(?:class|id)\s*=\s*([""'])(?:(?!\1).)*(^|\s|-|_)(" +
-                             namePattern + @")(\s|-|_|$)(?:(?!\1).)*\1";
+            string pattern = @"\b(?:class|id)\s*=\s*([""'])(?:(?!\1).)*((?<=[""'])|\s|-|_)(" +
+                             namePattern + @")(\s|-|_|(?=\1))(?:(?!\1).)*\1";
             return Regex.IsMatch(attrs, pattern, RegexOptions.IgnoreCase);
         }
 
