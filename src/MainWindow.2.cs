@@ -227,9 +227,9 @@ namespace WPFPasterEditor
             if (_barcodeImageCache.TryGetValue(rawKey, out var cached))
                 return cached;
 
-            // Non-digits are stripped first. An input with letters or hyphens that leaves exactly
-            // 12 or 13 digits is therefore encoded as EAN-13 from those digits alone, and the rest
-            // of the text is dropped.
+            // Non-digits are stripped first. An input without letters, such as one with hyphens, that
+            // leaves exactly 12 or 13 digits is therefore encoded as EAN-13 from those digits alone,
+            // and the rest of the text is dropped.
             string ean13 = NormalizeEan13(rawKey);
             var writer = new ZXing.BarcodeWriterPixelData
             {
@@ -298,6 +298,9 @@ namespace WPFPasterEditor
         private static string NormalizeEan13(string barcode)
         {
             if (string.IsNullOrWhiteSpace(barcode))
+                return null;
+
+            if (barcode.Any(char.IsLetter))
                 return null;
 
             // 过滤掉非数字字符（剔除连字符、空格等脏数据）
