@@ -249,13 +249,13 @@ namespace WPFPasterEditor
             }
             else
             {
-                // This fallback takes the first of A1 to A4 found anywhere in the upper-cased
-                // HTML, in that order. Any text containing "A1", such as a colour code or class
-                // name, wins over a real A4 hint.
+                // This fallback takes the first of A1 to A4 in the upper-cased HTML, in that order,
+                // that no Latin letter or digit touches. Text that only embeds "A1", such as a
+                // colour code or class name, is not taken as a size hint; "A4纸" still is.
                 string[] sizes = { "A1", "A2", "A3", "A4" };
                 foreach (var s in sizes)
                 {
-                    if (htmlUpper.Contains(s))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(htmlUpper, @"(?<![A-Z0-9])" + s + @"(?![A-Z0-9])"))
                     {
                         size = s;
                         break;
