@@ -560,7 +560,7 @@ namespace WPFPasterEditor
             text = (text ?? "").Trim();
             // Tries the current culture first, then the invariant culture, so "12.5" parses even
             // under a comma-decimal locale.
-            return decimal.TryParse(text, out value)
+            return decimal.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
                 || decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
         }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace WPFPasterEditor.Tests;
@@ -16,6 +17,14 @@ public class MainWindowLogicTests
 
         item.SalePriceInput = "abc";
         Assert.Equal(12.5m, item.SalePrice);
+
+        // Under a comma-decimal culture a dot-decimal price keeps its value.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        item.SalePriceInput = "13.5";
+        CultureInfo.CurrentCulture = culture;
+        Assert.Equal(13.5m, item.SalePrice);
+        item.SalePriceInput = "12.50";
 
         item.HuiPriceInput = " ";
         Assert.Equal(0m, item.HuiPrice);
