@@ -916,6 +916,7 @@ namespace WPFPasterEditor {
   }
 
   document.addEventListener('mousedown', function(ev) {
+    if (ev.target && ev.target.closest && ev.target.closest('#poster-layer-menu')) return;
     const storeNameEl = findStoreNameTargetFromEvent(ev);
     if (storeNameEl && beginStoreNameDrag(storeNameEl, ev)) return;
 
