@@ -244,8 +244,15 @@ namespace WPFPasterEditor
         {
             if (OfficialDbExists)
             {
-                using (SQLiteConnection conn = OpenConnection(_officialDbPath))
-                    EnsureIndexes(conn);
+                try
+                {
+                    using (SQLiteConnection conn = OpenConnection(_officialDbPath))
+                        EnsureIndexes(conn);
+                }
+                catch (SQLiteException)
+                {
+                    // A read-only official file is read as it is, without indexes.
+                }
             }
 
             EnsureUserDatabase();
@@ -338,8 +345,8 @@ namespace WPFPasterEditor
         {
             using (SQLiteCommand cmd = conn.CreateCommand())
             {
-                // On the official file this sets it to WAL and builds indexes, so that file must
-                // be writable. The unique barcode index fails if the file already holds duplicate
+                // On the official file this sets it to WAL and builds indexes when that file is
+                // writable. The unique barcode index fails if the file already holds duplicate
                 // barcodes.
                 cmd.CommandText = @"
                     PRAGMA journal_mode=WAL;
@@ -347,9 +354,13 @@ namespace WPFPasterEditor
                     PRAGMA busy_timeout=5000;
                     CREATE UNIQUE INDEX IF NOT EXISTS ux_products_barcode_prinoro ON products(barcode);
                     CREATE INDEX IF NOT EXISTS idx_products_name ON products(normalized_name);
-                    CREATE INDEX IF NOT EXISTS idx_products_category ON products(category);
-                    CREATE INDEX IF NOT EXISTS idx_products_update_date ON products(update_date);";
+                    CREATE INDEX IF NOT EXISTS idx_products_category ON products(category);";
                 cmd.ExecuteNonQuery();
+                if (GetTableColumns(conn, "products").Contains("update_date"))
+                {
+                    cmd.CommandText = "CREATE INDEX IF NOT EXISTS idx_products_update_date ON products(update_date);";
+                    cmd.ExecuteNonQuery();
+                }
             }
         }
 

@@ -63,5 +63,21 @@ public class CoreTests
         Assert.Equal("lacteos", leche.TypeName);
         Assert.Equal("900 g", provider.GetByBarcode("7501000222").SpecDisplay);
         Assert.Equal(2, (await provider.GetSnapshotAsync()).Count);
+
+        // An older official file whose products table has no update_date is read as well.
+        string olderDir = TestEnv.TempDir();
+        string older = Path.Combine(olderDir, PrinoroProductService.DatabaseFileName);
+        using (var conn = new SQLiteConnection($"Data Source={older}"))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = @"CREATE TABLE products (barcode TEXT PRIMARY KEY, normalized_name TEXT NOT NULL, spec_value REAL,
+                spec_unit TEXT, price REAL NOT NULL DEFAULT 0, category TEXT NOT NULL DEFAULT 'sin_clasificar', source TEXT NOT NULL,
+                updated_at TEXT NOT NULL);
+                INSERT INTO products VALUES ('7501000333', 'Frijol', 1, 'kg', 30, 'abarrotes', 'OFFICIAL', '2025-05-05T00:00:00Z');";
+            cmd.ExecuteNonQuery();
+        }
+        var olderService = new PrinoroProductService(older, Path.Combine(olderDir, PrinoroProductService.UserDatabaseFileName));
+        Assert.Equal("7501000333", olderService.GetAllProducts().Single().Barcode);
     }
 }
