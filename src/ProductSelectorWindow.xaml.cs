@@ -1228,7 +1228,7 @@ namespace WPFPasterEditor
             SelectionRect.Height = 0;
             // The mouse is captured on the window so moves and the button release still arrive
             // after the pointer leaves the grid.
-            Mouse.Capture(this);
+            Mouse.Capture(this, CaptureMode.SubTree);
         }
 
         /// <summary>
