@@ -31,7 +31,7 @@ public class ShopConfig
                     address = session.ShopAddress ?? "",
                     phone = session.ShopPhone ?? ""
                 };
-                Save(sessionConfig);
+                try { Save(sessionConfig); } catch { }
                 return sessionConfig;
             }
 
