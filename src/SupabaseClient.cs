@@ -114,6 +114,7 @@ namespace WPFPasterEditor
                 {
                     request.Headers.Add("Prefer", "resolution=merge-duplicates");
                 }
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 var response = await _http.SendAsync(request);
                 var responseBody = await response.Content.ReadAsStringAsync();
 
@@ -165,6 +166,7 @@ namespace WPFPasterEditor
                 var json = JsonConvert.SerializeObject(patchBody);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var request = new HttpRequestMessage(new HttpMethod("PATCH"), patchUrl) { Content = content };
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 var response = await _http.SendAsync(request);
                 var respBody = await response.Content.ReadAsStringAsync();
 
@@ -205,6 +207,7 @@ namespace WPFPasterEditor
                 var json = JsonConvert.SerializeObject(patchBody);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 var request = new HttpRequestMessage(new HttpMethod("PATCH"), patchUrl) { Content = content };
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
                 var response = await _http.SendAsync(request);
                 var respBody = await response.Content.ReadAsStringAsync();
 
