@@ -654,35 +654,31 @@ namespace WPFPasterEditor
         public void ImportFromLan(List<Product> products)
         {
             if (products == null || products.Count == 0) return;
-            try
+            using (var db = new LiteDatabase(ConnectionString))
             {
-                using (var db = new LiteDatabase(ConnectionString))
+                var col = db.GetCollection<Product>(COLLECTION);
+                col.EnsureIndex(p => p.Barcode, true);
+                int imported = 0;
+                foreach (var p in products)
                 {
-                    var col = db.GetCollection<Product>(COLLECTION);
-                    col.EnsureIndex(p => p.Barcode, true);
-                    int imported = 0;
-                    foreach (var p in products)
+                    if (string.IsNullOrWhiteSpace(p.Barcode)) continue;
+                    var existing = col.FindOne(x => x.Barcode == p.Barcode);
+                    if (existing != null)
                     {
-                        if (string.IsNullOrWhiteSpace(p.Barcode)) continue;
-                        var existing = col.FindOne(x => x.Barcode == p.Barcode);
-                        if (existing != null)
-                        {
-                            p.ImageData = existing.ImageData;
-                            p.ImageMimeType = existing.ImageMimeType;
-                            p.HasLocalImage = existing.HasLocalImage;
-                            p.HasLanImage = true;
-                        }
-                        else
-                        {
-                            p.HasLanImage = true;
-                        }
-                        p.HasImage = p.HasLanImage || p.HasLocalImage;
-                        col.Upsert(p);
-                        imported++;
+                        p.ImageData = existing.ImageData;
+                        p.ImageMimeType = existing.ImageMimeType;
+                        p.HasLocalImage = existing.HasLocalImage;
+                        p.HasLanImage = true;
                     }
+                    else
+                    {
+                        p.HasLanImage = true;
+                    }
+                    p.HasImage = p.HasLanImage || p.HasLocalImage;
+                    col.Upsert(p);
+                    imported++;
                 }
             }
-            catch (Exception) { }
         }
 
         /// <summary>
@@ -693,52 +689,51 @@ namespace WPFPasterEditor
         public void ReplaceFromLan(List<Product> products)
         {
             if (products == null || products.Count == 0) return;
-            try
+            using (var db = new LiteDatabase(ConnectionString))
             {
-                using (var db = new LiteDatabase(ConnectionString))
+                var col = db.GetCollection<Product>(COLLECTION);
+                col.EnsureIndex(p => p.Barcode, true);
+
+                // Grouping by trimmed, case-insensitive barcode keeps only the first match
+                // when local duplicates exist.
+                var existingByBarcode = col.FindAll()
+                    .Where(p => !string.IsNullOrWhiteSpace(p.Barcode))
+                    .GroupBy(p => p.Barcode.Trim(), StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+
+                var lanBarcodes = new HashSet<string>(
+                    products.Where(p => !string.IsNullOrWhiteSpace(p.Barcode))
+                            .Select(p => p.Barcode.Trim()),
+                    StringComparer.OrdinalIgnoreCase);
+
+                // Deletes and upserts share one transaction; disposing without Commit rolls it back.
+                db.BeginTrans();
+                foreach (var existingBarcode in existingByBarcode.Keys)
                 {
-                    var col = db.GetCollection<Product>(COLLECTION);
-                    col.EnsureIndex(p => p.Barcode, true);
-
-                    // Grouping by trimmed, case-insensitive barcode keeps only the first match
-                    // when local duplicates exist.
-                    var existingByBarcode = col.FindAll()
-                        .Where(p => !string.IsNullOrWhiteSpace(p.Barcode))
-                        .GroupBy(p => p.Barcode.Trim(), StringComparer.OrdinalIgnoreCase)
-                        .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-
-                    var lanBarcodes = new HashSet<string>(
-                        products.Where(p => !string.IsNullOrWhiteSpace(p.Barcode))
-                                .Select(p => p.Barcode.Trim()),
-                        StringComparer.OrdinalIgnoreCase);
-
-                    foreach (var existingBarcode in existingByBarcode.Keys)
-                    {
-                        if (!lanBarcodes.Contains(existingBarcode))
-                            col.DeleteMany(p => p.Barcode == existingBarcode);
-                    }
-
-                    int imported = 0;
-                    foreach (var p in products)
-                    {
-                        if (string.IsNullOrWhiteSpace(p.Barcode)) continue;
-                        var barcode = p.Barcode.Trim();
-                        if (existingByBarcode.TryGetValue(barcode, out var existing))
-                        {
-                            // Product has no id, so Upsert always inserts: the old row goes first.
-                            col.DeleteMany(x => x.Barcode == existing.Barcode);
-                            p.ImageData = existing.ImageData;
-                            p.ImageMimeType = existing.ImageMimeType;
-                            p.HasLocalImage = existing.HasLocalImage;
-                        }
-                        p.HasLanImage = true;
-                        p.HasImage = p.HasLanImage || p.HasLocalImage;
-                        col.Upsert(p);
-                        imported++;
-                    }
+                    if (!lanBarcodes.Contains(existingBarcode))
+                        col.DeleteMany(p => p.Barcode == existingBarcode);
                 }
+
+                int imported = 0;
+                foreach (var p in products)
+                {
+                    if (string.IsNullOrWhiteSpace(p.Barcode)) continue;
+                    var barcode = p.Barcode.Trim();
+                    if (existingByBarcode.TryGetValue(barcode, out var existing))
+                    {
+                        // Product has no id, so Upsert always inserts: the old row goes first.
+                        col.DeleteMany(x => x.Barcode == existing.Barcode);
+                        p.ImageData = existing.ImageData;
+                        p.ImageMimeType = existing.ImageMimeType;
+                        p.HasLocalImage = existing.HasLocalImage;
+                    }
+                    p.HasLanImage = true;
+                    p.HasImage = p.HasLanImage || p.HasLocalImage;
+                    col.Upsert(p);
+                    imported++;
+                }
+                db.Commit();
             }
-            catch (Exception) { }
         }
 
         /// <summary>删除单个商品</summary>

@@ -60,6 +60,10 @@ public class CatalogueTests
         cache.ReplaceFromLan(new List<Product> { new Product { Barcode = "A1", Name = "Agua", SalePrice = 12m } });
         Assert.Equal(12m, cache.GetAllProducts().Single().SalePrice);
 
+        // A sync that fails halfway (the same new barcode twice) leaves the cache as it was.
+        Assert.ThrowsAny<Exception>(() => cache.ReplaceFromLan(new List<Product> { new Product { Barcode = "C3", Name = "Sal" }, new Product { Barcode = "C3", Name = "Sal" } }));
+        Assert.Equal(12m, cache.GetAllProducts().Single().SalePrice);
+
         TestEnv.SetSecrets(liteDbPassword: "another-password");
         Assert.Empty(cache.GetAllProducts());
     }
