@@ -651,9 +651,10 @@ namespace WPFPasterEditor
 
             decimal decimalValue;
             // The current culture is tried first, so "1,5" in a comma-decimal culture gives 1.5.
+            // It takes no thousands separators, so "1.5" there falls to the invariant parse.
             // In an invariant parse "1,5" reads as 15, because the comma is taken as a thousands
             // separator. Text that parses in neither culture is stored as raw text.
-            if (decimal.TryParse(spec, NumberStyles.Number, CultureInfo.CurrentCulture, out decimalValue))
+            if (decimal.TryParse(spec, NumberStyles.Float, CultureInfo.CurrentCulture, out decimalValue))
                 return decimalValue;
 
             if (decimal.TryParse(spec, NumberStyles.Number, CultureInfo.InvariantCulture, out decimalValue))
