@@ -83,7 +83,7 @@ namespace WPFPasterEditor
             public static Func<PosterMediaItem, string> MediaText1;
             public static Func<PosterMediaItem, string> MediaText2;
             public static Func<PosterMediaItem, string> MediaText3;
-            public static Func<PosterMediaItem, aj<string, string, string, double, double, double, int>> MediaTuple;
+            public static Func<PosterMediaItem, PosterMediaEntry<string, string, string, double, double, double, int>> MediaTuple;
             public static Func<CartItem, string> CartItemKey;
             public static Func<CartItem, int> CartItemNumber1;
             public static Func<CartItem, SavedCartItemState> CartItemToState;
@@ -93,11 +93,11 @@ namespace WPFPasterEditor
             public static Func<PromotionTier, PromotionTier> PromotionTierCopy;
             public static Func<Product, bool> ProductHasTime6;
             public static Func<Product, DateTime> ProductTime6;
-            public static Func<CartItem, int, ak<CartItem, int>> CartItemWithIndex;
-            public static Func<ak<CartItem, int>, string> IndexedItemText1;
-            public static Func<ak<CartItem, int>, string> IndexedItemText2;
-            public static Func<ak<CartItem, int>, int> IndexedItemIndex;
-            public static Func<ak<CartItem, int>, CartItem> IndexedItemValue;
+            public static Func<CartItem, int, IndexedItem<CartItem, int>> CartItemWithIndex;
+            public static Func<IndexedItem<CartItem, int>, string> IndexedItemText1;
+            public static Func<IndexedItem<CartItem, int>, string> IndexedItemText2;
+            public static Func<IndexedItem<CartItem, int>, int> IndexedItemIndex;
+            public static Func<IndexedItem<CartItem, int>, CartItem> IndexedItemValue;
             public static Func<CartItem, bool> CartItemFilter3;
             public static Func<CartItem, bool> CartItemFilter4;
             public static Func<CartItem, int> CartItemNumber2;

@@ -116,9 +116,9 @@ namespace WPFPasterEditor
         }
 
         /// <summary>海报媒体的运行时条目（key, baseKey, source, x, y, scale, z）。</summary>
-        private sealed class aj<TKey, TBaseKey, TSource, TX, TY, TScale, TZ>
+        private sealed class PosterMediaEntry<TKey, TBaseKey, TSource, TX, TY, TScale, TZ>
         {
-            public aj(TKey key, TBaseKey baseKey, TSource source, TX x, TY y, TScale scale, TZ z)
+            public PosterMediaEntry(TKey key, TBaseKey baseKey, TSource source, TX x, TY y, TScale scale, TZ z)
             {
                 this.key = key;
                 this.baseKey = baseKey;
@@ -139,9 +139,9 @@ namespace WPFPasterEditor
         }
 
         /// <summary>带序号的条目（item, index）。</summary>
-        private sealed class ak<TItem, TIndex>
+        private sealed class IndexedItem<TItem, TIndex>
         {
-            public ak(TItem item, TIndex index)
+            public IndexedItem(TItem item, TIndex index)
             {
                 this.item = item;
                 this.index = index;
