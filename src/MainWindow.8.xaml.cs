@@ -32,10 +32,6 @@ using System.Globalization;
 using System.Windows.Documents;
 using System.IO.Ports;
 using System.Text.Json;
-using System.Threading;
-using ImageMagick;
-using System.Windows;
-using System.Windows.Controls;
 using LiteDB;
 using WPFPasterEditor.ImagePipeline;
 namespace WPFPasterEditor
