@@ -797,10 +797,6 @@ namespace WPFPasterEditor.ImagePipeline
         {
             if (string.IsNullOrEmpty(key) || bytes == null || bytes.Length == 0)
                 return;
-            // A single entry may use at most a quarter of the byte budget. With the 32 MiB
-            // default, items over 8 MiB are not cached.
-            if (bytes.Length > _maxBytes / 4)
-                return;
             lock (_sync)
             {
                 byte[] old;
@@ -812,6 +808,10 @@ namespace WPFPasterEditor.ImagePipeline
                     _items.Remove(key);
                     _order.Remove(key);
                 }
+                // A single entry may use at most a quarter of the byte budget. With the 32 MiB
+                // default, items over 8 MiB are not cached, and an older entry under the key is gone.
+                if (bytes.Length > _maxBytes / 4)
+                    return;
                 _items[key] = bytes;
                 _order.AddFirst(key);
                 _totalBytes += bytes.Length;

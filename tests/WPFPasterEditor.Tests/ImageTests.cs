@@ -54,6 +54,16 @@ public class ImageTests
         Assert.True(again.CacheHit);
         Assert.Equal(result.CacheFilePath, again.CacheFilePath);
 
+        // A rewrite too big for the memory cache is read back, not the smaller bytes held before it.
+        byte[] bigger = File.ReadAllBytes(result.CacheFilePath);
+        var memoryTight = new ProductImageCacheManager(TestEnv.TempDir(), ProductImageCacheManager.DefaultMaxCacheBytes, new ProductImageMemoryCache(8, bigger.Length * 2));
+        string key = ProductImageCacheManager.BuildCacheKey("7501000333", ProductImageOrigin.LocalLiteDb, false);
+        using (var dot = new MagickImage(MagickColors.Red, 1, 1))
+            memoryTight.WriteCacheFile(key, 1, dot.ToByteArray(MagickFormat.WebP));
+        memoryTight.WriteCacheFile(key, 1, bigger);
+        Assert.True(memoryTight.TryReadBytes(key, 1, out byte[] readBack));
+        Assert.Equal(bigger, readBack);
+
         // A manual replacement wins over the cutout and counts once among the cache hits.
         cache.WriteManualFile(ProductImageCacheManager.BuildCacheKey(request.Barcode, request.Origin, false), File.ReadAllBytes(result.CacheFilePath));
         var progress = new LastProgress();
