@@ -377,13 +377,11 @@ namespace WPFPasterEditor
                         Log($"开始下载主程序安装包: {appUrl}");
                         Report(progress, "主程序", 0, $"正在下载 {config.App.Description ?? "安装包"}...");
 
-                        await DownloadFileAsync(appUrl, installerPath, progress, "主程序");
+                        bool installerDownloaded = await DownloadFileAsync(appUrl, installerPath, progress, "主程序");
 
-                        if (File.Exists(installerPath))
+                        if (installerDownloaded && File.Exists(installerPath))
                         {
                             Log($"安装包下载完成: {installerPath}");
-                            localVersion.App = config.App.Version;
-                            SaveLocalVersion(localVersion, "主程序更新");
 
                             Report(progress, "主程序", 100, "安装包下载完成，正在启动...");
                             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
@@ -391,6 +389,8 @@ namespace WPFPasterEditor
                                 FileName = installerPath,
                                 UseShellExecute = true
                             });
+                            localVersion.App = config.App.Version;
+                            SaveLocalVersion(localVersion, "主程序更新");
                             Environment.Exit(0);
                         }
                         else

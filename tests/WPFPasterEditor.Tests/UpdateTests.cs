@@ -68,5 +68,20 @@ public class UpdateTests
         var again = await updater.CheckAndUpdateAsync(null, signedIn);
         Assert.False(again.HasDatabaseUpdate || again.HasTemplatesUpdate);
         Assert.Equal("所有组件已是最新版本", again.Message);
+
+        // An installer that fails to start leaves the new app version on offer at the next check.
+        server.Routes["/app/setup.bin"] = (200, new byte[] { 1, 2, 3 });
+        server.Serve("/update.json", $$"""{"version":"19","app":{"url":"{{server.Url}}/app","version":"2.0.0","entry":"setup.bin"} }""");
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", TestEnv.TempDir()); // no program here opens the installer
+        try
+        {
+            Assert.NotNull((await updater.CheckAndUpdateAsync(null, signedIn)).Error);
+            Assert.True((await updater.CheckAndUpdateAsync(null, signedIn)).HasAppUpdate);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 }
