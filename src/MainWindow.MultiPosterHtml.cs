@@ -159,13 +159,11 @@ namespace WPFPasterEditor
                 string productCategory = GetProductCategoryName(p);
                 string productCategoryName = GetProductCategoryName(p);
                 string productCategoryAlt = GetProductCategoryName(p);
-                // "0" rounds to a whole number using the current culture. For example, 12.5
-                // becomes "13" (away from zero).
-                string preco = p.LastPrice.ToString("0");
+                string preco = FormatPrice(p.LastPrice);
                 decimal precoOriginal = p.LastPrice;
                 decimal precoCartao = p.SalePrice;
                 decimal precoHui = p.HuiPrice;
-                string precoTabloide = p.SalePrice.ToString("0");
+                string precoTabloide = CalculateQuantitative(p.SpecificationDisplay ?? "", p.SalePrice.ToString(CultureInfo.InvariantCulture));
                 string endereco = GetAddressText();
                 string telefone = GetPhoneText();
                 string imgBase64 = item.GetEffectiveImageBase64(GetActiveConnectionString());
@@ -176,7 +174,7 @@ namespace WPFPasterEditor
                 string dateEnd = endDate.SelectedDate?.ToString("dd/MM/yyyy") ?? "";
                 string barcode = p.Barcode ?? "";
                 string huiCount = p.HuiCount.ToString();
-                string huiPrice = p.HuiPrice.ToString("0");
+                string huiPrice = FormatPrice(p.HuiPrice);
                 var currentProduct = p;
                 var posterData = new
                 {
