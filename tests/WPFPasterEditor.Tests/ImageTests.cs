@@ -65,7 +65,7 @@ public class ImageTests
         Assert.Equal(bigger, readBack);
 
         // A manual replacement wins over the cutout and counts once among the cache hits.
-        cache.WriteManualFile(ProductImageCacheManager.BuildCacheKey(request.Barcode, request.Origin, false), File.ReadAllBytes(result.CacheFilePath));
+        cache.WriteManualFile(ProductImageCacheManager.BuildCacheKey(request.Barcode, request.Origin, false), bigger);
         var progress = new LastProgress();
         var manual = (await pipeline.PrepareAsync(new[] { request }, _ => png, progress, CancellationToken.None)).Single();
         Assert.Equal(ProductImageState.Manual, manual.State);
